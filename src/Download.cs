@@ -279,7 +279,7 @@ public static class Download
 
                 if(gameFJM == filePath)
                 {
-                    State state = gameVersion == fileVersion.ToLower() ? State.Installed : State.Update;
+                    State state = gameVersion == fileVersion.ToLower() ? State.NoNeed : State.NeedUpdate;
                     return Tuple.Create(state, gameVersion, fileVersion);
                 }
             }
@@ -290,7 +290,8 @@ public static class Download
 
     public static bool IsLauncherUpToDate()
     {
-        if (Debug.isDebugBuild) return true;
+        // Offline, the version cannot be checked and the library stays usable.
+        if (Debug.isDebugBuild || !GameManager.IsOnline) return true;
 
         string url = $"https://launcher-server.example/api/DarkLauncher/status/{Application.version.Replace(" ", "%20")}";
         UnityWebRequest webRequest = UnityWebRequest.Get(url);

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using TMPro;
@@ -98,7 +99,7 @@ public class PopupManager : MonoBehaviour
         // require a connection.
         playButton.gameObject.SetActive(state == State.NoNeed || (state == State.NeedUpdate && !GameManager.IsOnline));
         updateButton.gameObject.SetActive(state == State.NeedUpdate && GameManager.IsOnline);
-        downloadButton.gameObject.SetActive(state == State.NotInstalled && GameManager.IsOnline);
+        downloadButton.gameObject.SetActive(state == State.NeedDownload && GameManager.IsOnline);
     }
     
     

@@ -7,6 +7,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
 using System.Runtime.InteropServices;
+using Debug = UnityEngine.Debug;
 
 public static class Utilities
 {
@@ -93,7 +94,7 @@ public static class Utilities
         Application.Quit();
     }
 
-    public static void Error(string networkError, string[] errorMessages)
+    public static void Error(string networkError, params string[] errorMessages)
     {
         // Stored before the report is sent so the error screen can read them once it loads.
         ErrorData.Instance.networkError = networkError;

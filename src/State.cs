@@ -1,0 +1,9 @@
+/// <summary>
+/// A game's install state, as Download.IsDownloaded finds it.
+/// </summary>
+public enum State
+{
+    NoNeed,
+    NeedUpdate,
+    NeedDownload
+}
