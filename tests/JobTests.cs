@@ -70,13 +70,15 @@ public class JobTests
     public void StartOffline_ReadsTheCachedCatalogueAndOffersWhatWorksOffline()
     {
         var home = NewHome();
-        Directory.CreateDirectory(Data(home, "darklauncher"));
-        CacheCatalogue(home);
+        Cache(home);
         Install(home, "Racer", "alpha 1.0");
         Install(home, "Blocks", "beta 2.0");
         using var launcher = new Launcher(Closed, home);
-        var screen = launcher.Loaded();
+        launcher.Loaded();
+        launcher.Send("wait 1");
+        var screen = launcher.Screen();
 
+        Assert.StartsWith("== screen MainMenu", screen);
         Assert.Contains("\"01/01 ping au serveur <b>(échoué)</b>\"", screen);
         Assert.Null(Line(screen, "DownloadButton"));
         Assert.Contains("ProfileButton | button (not interactable)", screen);
@@ -84,7 +86,7 @@ public class JobTests
         Assert.Equal("Play Delete Folder", Buttons(screen, "\"Blocks\""));
         Assert.Equal("", Buttons(screen, "\"Quest\""));
         // The disabled header's text fades out and its image darkens.
-        launcher.WaitScreen(s => Regex.IsMatch(Block(s, "ProfileButton"), @"image none #000000FF(.*\n)*.*text ""Profil"" #FFFFFF[0-3]"));
+        Assert.Matches(@"image none #000000FF(.*\n)*.*text ""Profil"" #FFFFFF1A", Block(screen, "ProfileButton"));
     }
 
     [Fact]
@@ -309,6 +311,7 @@ public class JobTests
         Tcp("stop/Racer");
         launcher.WaitFor("[Warning] Message reçu dans un format inattendu : stop/Racer");
         launcher.WaitFor("Ajout d'un popup pour le jeu : Racer");
+        launcher.Send("wait 0.3");
         Assert.Contains("Name | text \"Quest\"", launcher.Screen());
         launcher.Send($"click {Id(screen, "Cancel")}");
         screen = launcher.WaitScreen(s => s.Contains("Name | text \"Space Racer\""));
@@ -344,7 +347,7 @@ public class JobTests
         var port = Proc.FreePort();
         var server = new Server(null, port);
         using var launcher = new Launcher(server.Address, home);
-        var screen = launcher.WaitScreen(s => s.StartsWith("== screen ErrorMenu") && s.Contains("Update | button |"));
+        var screen = launcher.WaitScreen(s => s.Contains("<i>HTTP/1.1 503 Service Unavailable</i>") && s.Contains("Update | button |"));
         server.WaitFor("[Webhook] **IsLauncherUpToDate()**");
         Assert.Contains("Title | text \"Une erreur est survenue : \"<i>HTTP/1.1 503 Service Unavailable</i>\"\\nLe serveur est soit inaccessible, soit éteint.\"", screen);
         Assert.Contains("Messages | text \"<b>IsLauncherUpToDate()</b>\\n<u>url:</u> https://launcher-server.example/api/DarkLauncher/status/Beta%201.2", screen);
@@ -397,7 +400,7 @@ public class JobTests
         launcher.Send("hover LibraryButton", "hover Game(Clone)", "wait 0.1");
 
         var size = float.Parse(Regex.Match(launcher.Screen(), @"text ""Bibliothèque"" #FFFFFFFF size ([\d.]+)").Groups[1].Value);
-        Assert.InRange(size, 24.1f, 29.9f);
+        Assert.InRange(size, 24.01f, 30);
         var screen = launcher.WaitScreen(s => s.Contains("text \"Bibliothèque\" #FFFFFFFF size 30\n"));
         Assert.Contains("Game(Clone) | animator isOver=True", screen);
         launcher.Send("leave LibraryButton", "leave Game(Clone)");

@@ -99,8 +99,17 @@ public sealed class Launcher : Proc
     public static void Install(string home, string game, string version) =>
         Directory.CreateDirectory(Data(home, game, $"{game} {version}"));
 
-    public static void CacheCatalogue(string home) =>
-        File.Copy(Path.Combine(Root, "stubs/LauncherServer/content/darklauncher/games_data.json"), Data(home, "darklauncher", "games_data.json"));
+    /// <summary>The catalogue and images that an earlier start online leaves in the data folder.</summary>
+    public static void Cache(string home)
+    {
+        var content = Path.Combine(Root, "stubs/LauncherServer/content");
+        foreach (var file in Directory.GetFiles(content, "*", SearchOption.AllDirectories).Where(f => f.EndsWith(".png") || f.EndsWith(".json")))
+        {
+            var copy = Data(home, Path.GetRelativePath(content, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+    }
 
     public void Send(params string[] commands)
     {

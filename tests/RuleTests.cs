@@ -96,8 +96,7 @@ public class RuleTests
     public void LaunchRequest_OnTheCommandLineInAnotherFormIsOnlyLogged()
     {
         var home = NewHome();
-        Directory.CreateDirectory(Data(home, "darklauncher"));
-        CacheCatalogue(home);
+        Cache(home);
         using var launcher = new Launcher(Server.Url(Proc.FreePort()), home, "other://start/Racer");
         var screen = launcher.Loaded();
         Assert.Contains("[Log] Commande invalide : other://start/Racer", launcher.Output);
