@@ -1,6 +1,4 @@
 // One test for each job of the launcher, driven through the scenes that host/ builds.
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using TMPro;
@@ -14,28 +12,6 @@ public class JobTests
 {
     private const string Racer = "\"Space Racer\"";
     private static readonly string Closed = Server.Url(Proc.FreePort());
-
-    public static void Tcp(string message)
-    {
-        using var client = new TcpClient("127.0.0.1", 5000);
-        client.GetStream().Write(Encoding.UTF8.GetBytes(message));
-    }
-
-    public static string CreateAccount(Server server, string username, string password)
-    {
-        var hashCode = AccountManager.GenerateHashCode(username, password);
-        server.Send(HttpMethod.Post, "/api/Accounts/create", $"{{\"username\":\"{username}\",\"password\":\"{password}\",\"hashCode\":\"{hashCode}\"}}");
-        return hashCode;
-    }
-
-    public static string LogIn(Launcher launcher, string username, string password)
-    {
-        launcher.Loaded();
-        launcher.Send("click ProfileButton", "wait 0.5", "click NotConnected/Login", $"type Login/Username {username}", $"type Login/Password {password}", "click Login/Submit");
-        return launcher.WaitScreen(s => s.Contains("Connected\n"));
-    }
-
-    public static string SavedHashCode(string home) => File.ReadAllText(Directory.GetFiles(home, "*hash_code*").Single());
 
     [Fact]
     public void StartOnline_ShowsEachCategoryAndGameWithItsState()
@@ -174,8 +150,8 @@ public class JobTests
     {
         var home = NewHome();
         using var server = new Server();
-        var hashCode = CreateAccount(server, "alice", "secret");
-        CreateAccount(server, "bob", "pw");
+        var hashCode = server.CreateAccount("alice", "secret");
+        server.CreateAccount("bob", "pw");
         server.Send(HttpMethod.Post, "/api/Friends/add", $"{{\"accountUsername\":\"alice\",\"accountHashCode\":\"{hashCode}\",\"friendUsername\":\"bob\"}}");
         using var launcher = new Launcher(server.Address, home);
         launcher.Loaded();
@@ -198,7 +174,7 @@ public class JobTests
     public void Register_ChecksItsFieldsInOrder_RefusesATakenName_ThenLogsIn()
     {
         using var server = new Server();
-        CreateAccount(server, "bob", "pw");
+        server.CreateAccount("bob", "pw");
         using var launcher = new Launcher(server.Address, NewHome());
         launcher.Loaded();
         launcher.Send("click ProfileButton", "wait 0.5", "click NotConnected/Register", "type Register/Password a", "type Register/Confirm b", "click Register/Submit");
@@ -220,8 +196,8 @@ public class JobTests
     {
         var home = NewHome();
         using var server = new Server();
-        CreateAccount(server, "alice", "secret");
-        using (var first = new Launcher(server.Address, home)) LogIn(first, "alice", "secret");
+        server.CreateAccount("alice", "secret");
+        using (var first = new Launcher(server.Address, home)) first.LogIn("alice", "secret");
 
         using var launcher = new Launcher(server.Address, home);
         var screen = launcher.Loaded();
@@ -240,10 +216,10 @@ public class JobTests
     {
         var home = NewHome();
         using var server = new Server();
-        CreateAccount(server, "alice", "secret");
-        CreateAccount(server, "bob", "pw");
+        server.CreateAccount("alice", "secret");
+        server.CreateAccount("bob", "pw");
         using var launcher = new Launcher(server.Address, home);
-        LogIn(launcher, "alice", "secret");
+        launcher.LogIn("alice", "secret");
 
         launcher.Send("type FriendName bob", "click AddFriend");
         var screen = launcher.WaitScreen(s => s.Contains("Friend(Clone)"));

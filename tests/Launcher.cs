@@ -83,6 +83,13 @@ public sealed class Server : Proc
         client.Send(new HttpRequestMessage(method, Address + path) { Content = new StringContent(json, null, "application/json") }).Content.ReadAsStringAsync().Result;
 
     public static string Url(int port) => $"http://127.0.0.1:{port}";
+
+    public string CreateAccount(string username, string password)
+    {
+        var hashCode = AccountManager.GenerateHashCode(username, password);
+        Send(HttpMethod.Post, "/api/Accounts/create", $"{{\"username\":\"{username}\",\"password\":\"{password}\",\"hashCode\":\"{hashCode}\"}}");
+        return hashCode;
+    }
 }
 
 public sealed class Launcher : Proc
@@ -109,6 +116,22 @@ public sealed class Launcher : Proc
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             File.Copy(file, copy);
         }
+    }
+
+    /// <summary>A launch request sent to the launcher's TCP port.</summary>
+    public static void Tcp(string message)
+    {
+        using var client = new TcpClient("127.0.0.1", 5000);
+        client.GetStream().Write(System.Text.Encoding.UTF8.GetBytes(message));
+    }
+
+    public static string SavedHashCode(string home) => File.ReadAllText(Directory.GetFiles(home, "*hash_code*").Single());
+
+    public string LogIn(string username, string password)
+    {
+        Loaded();
+        Send("click ProfileButton", "wait 0.5", "click NotConnected/Login", $"type Login/Username {username}", $"type Login/Password {password}", "click Login/Submit");
+        return WaitScreen(s => s.Contains("Connected\n"));
     }
 
     public void Send(params string[] commands)

@@ -16,12 +16,12 @@ public class RuleTests
         using var server = new Server();
         using var launcher = new Launcher(server.Address, home);
         launcher.Loaded();
-        JobTests.Tcp("start/Blocks");
+        Tcp("start/Blocks");
 
         var screen = launcher.WaitScreen(s => s.Contains("Name | text \"Blocks\""));
         Assert.Contains("\"Voulez-vous vraiment mettre à jour le jeu ?\"", screen);
         Assert.Equal("Update Cancel", Buttons(screen, "Description | text \"Voulez"));
-        JobTests.Tcp("start/Racer");
+        Tcp("start/Racer");
         launcher.WaitFor("Ajout d'un popup pour le jeu : Racer");
         launcher.Send($"click {Id(screen, "Cancel")}");
         screen = launcher.WaitScreen(s => s.Contains("Name | text \"Space Racer\""));
@@ -56,9 +56,9 @@ public class RuleTests
     {
         var home = NewHome();
         using var server = new Server();
-        JobTests.CreateAccount(server, "alice", "secret");
+        server.CreateAccount("alice", "secret");
         server.Send(HttpMethod.Post, "/api/Accounts/create", "{\"username\":\"\",\"password\":\"x\",\"hashCode\":\"nameless\"}");
-        using (var first = new Launcher(server.Address, home)) JobTests.LogIn(first, "alice", "secret");
+        using (var first = new Launcher(server.Address, home)) first.LogIn("alice", "secret");
         File.WriteAllText(Directory.GetFiles(home, "*hash_code*").Single(), "nameless");
 
         using var launcher = new Launcher(server.Address, home);

@@ -119,7 +119,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new(0, 0);
-        public static Vector2 one => new(1, 1);
     }
 
     public struct Vector3
@@ -133,7 +132,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
 
         public static Vector3 operator *(Vector3 v, float f) => new(v.x * f, v.y * f, v.z * f);
@@ -172,7 +170,6 @@ namespace UnityEngine
         }
 
         public static Color white => new(1, 1, 1);
-        public static Color black => new(0, 0, 0);
 
         public static Color Lerp(Color a, Color b, float t)
         {
@@ -249,9 +246,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Rect rect { get; private set; }
-        public Texture2D texture { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect, name = "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { rect = rect, name = "" };
     }
 
     public class Canvas : Behaviour

@@ -16,8 +16,6 @@ namespace UnityEngine.Events
     {
         private protected List<Delegate> calls = new();
 
-        public void RemoveAllListeners() => calls.Clear();
-
         /// <summary>A copy whose listeners are mapped, for Instantiate.</summary>
         internal UnityEventBase Remapped(Func<Delegate, Delegate> map)
         {
@@ -275,7 +273,6 @@ namespace UnityEngine.U2D
         public void SetPosition(int index, Vector3 point) => points[index] = (point, points[index].height);
         public void SetHeight(int index, float height) => points[index] = (points[index].position, height);
         public Vector3 GetPosition(int index) => points[index].position;
-        public float GetHeight(int index) => points[index].height;
     }
 
     public class SpriteShapeController : Behaviour
