@@ -338,7 +338,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs one display or input command; returns the time until which commands wait, for `wait`.</summary>
-        public static double? Execute(string command)
+        private static double? Execute(string command)
         {
             var parts = command.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0) return null;
@@ -415,7 +415,7 @@ namespace UnityEngine
         }
 
         /// <summary>Each active object, indented by depth, with what it shows, then the GUI labels of the last frame.</summary>
-        public static string Screen()
+        private static string Screen()
         {
             var text = new StringBuilder($"== screen {activeScene} ==\n");
             void Print(GameObject gameObject, int depth)
