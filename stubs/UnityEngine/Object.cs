@@ -60,10 +60,15 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (active == value) return;
+            if (value)
+            {
+                active = true;
+                Player.Wake(this);
+                return;
+            }
             var wasActive = Player.Subtree(this).Where(g => g.activeInHierarchy).ToList();
-            active = value;
-            if (value) Player.Wake(this);
-            else foreach (var gameObject in wasActive) Player.Sleep(gameObject);
+            active = false;
+            foreach (var gameObject in wasActive) Player.Sleep(gameObject);
         }
 
         public T AddComponent<T>() where T : Component, new()

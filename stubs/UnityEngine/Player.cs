@@ -98,7 +98,7 @@ namespace UnityEngine
 
             foreach (var component in Live())
             {
-                if (component.started || !component.gameObject.activeInHierarchy) continue;
+                if (component.started) continue;
                 component.started = true;
                 if (Call(component, "Start") is IEnumerator routine) StartCoroutine((MonoBehaviour)component, routine);
             }
@@ -272,7 +272,7 @@ namespace UnityEngine
                 for (var type = component.GetType(); type != typeof(Behaviour) && type != typeof(MonoBehaviour) && type != typeof(Component); type = type.BaseType)
                     foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         field.SetValue(component, Remap(field.GetValue(component), map));
-            if (clone.activeInHierarchy) Wake(clone);
+            Wake(clone);
             return clone;
         }
 
