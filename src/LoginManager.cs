@@ -368,9 +368,9 @@ public class LoginManager : MonoBehaviour
         foreach (var friend in friends)
         {
             var friendObject = Instantiate(friendPrefab, friendsContainer);
-            friendObject.GetComponentInChildren<TMP_Text>().text = friend;
+            friendObject.GetComponentInChildren<TMP_Text>(true).text = friend;
             // Each button captures its own friend name, so it removes that friend only.
-            friendObject.GetComponentInChildren<Button>().onClick.AddListener(() => RemoveFriend(friend));
+            friendObject.GetComponentInChildren<Button>(true).onClick.AddListener(() => RemoveFriend(friend));
         }
     }
 

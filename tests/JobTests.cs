@@ -196,14 +196,20 @@ public class JobTests
     {
         var home = NewHome();
         using var server = new Server();
-        server.CreateAccount("alice", "secret");
+        var hashCode = server.CreateAccount("alice", "secret");
+        server.CreateAccount("bob", "pw");
+        server.Send(HttpMethod.Post, "/api/Friends/add", $"{{\"accountUsername\":\"alice\",\"accountHashCode\":\"{hashCode}\",\"friendUsername\":\"bob\"}}");
         using (var first = new Launcher(server.Address, home)) first.LogIn("alice", "secret");
 
         using var launcher = new Launcher(server.Address, home);
         var screen = launcher.Loaded();
         Assert.Contains("\"01/01 connexion au profil\"", screen);
+        Assert.Contains("Friends | text \"01/01 récupération des amis\"", screen);
         Assert.Contains("Username | text \"alice\"", Block(screen, "QuitButton"));
-        launcher.Send("click ProfileButton", "wait 0.5", "click Disconnect");
+        launcher.Send("click ProfileButton", "wait 0.5");
+        screen = launcher.WaitScreen(s => s.Contains("Connected\n"));
+        Assert.Matches(@"Friend\(Clone\)\n.*Name \| text ""bob"".*\n.*Remove \| button", screen);
+        launcher.Send("click Disconnect");
 
         screen = launcher.WaitScreen(s => s.Contains("NotConnected\n"));
         Assert.Null(Line(screen, "Connected"));
