@@ -152,7 +152,7 @@ public class JobTests
         using var server = new Server();
         var hashCode = server.CreateAccount("alice", "secret");
         server.CreateAccount("bob", "pw");
-        server.Send(HttpMethod.Post, "/api/Friends/add", $"{{\"accountUsername\":\"alice\",\"accountHashCode\":\"{hashCode}\",\"friendUsername\":\"bob\"}}");
+        server.AddFriend("alice", hashCode, "bob");
         using var launcher = new Launcher(server.Address, home);
         launcher.Loaded();
 
@@ -198,7 +198,7 @@ public class JobTests
         using var server = new Server();
         var hashCode = server.CreateAccount("alice", "secret");
         server.CreateAccount("bob", "pw");
-        server.Send(HttpMethod.Post, "/api/Friends/add", $"{{\"accountUsername\":\"alice\",\"accountHashCode\":\"{hashCode}\",\"friendUsername\":\"bob\"}}");
+        server.AddFriend("alice", hashCode, "bob");
         using (var first = new Launcher(server.Address, home)) first.LogIn("alice", "secret");
 
         using var launcher = new Launcher(server.Address, home);

@@ -90,6 +90,9 @@ public sealed class Server : Proc
         Send(HttpMethod.Post, "/api/Accounts/create", $"{{\"username\":\"{username}\",\"password\":\"{password}\",\"hashCode\":\"{hashCode}\"}}");
         return hashCode;
     }
+
+    public void AddFriend(string username, string hashCode, string friendUsername) =>
+        Send(HttpMethod.Post, "/api/Friends/add", $"{{\"accountUsername\":\"{username}\",\"accountHashCode\":\"{hashCode}\",\"friendUsername\":\"{friendUsername}\"}}");
 }
 
 public sealed class Launcher : Proc
