@@ -118,7 +118,7 @@ public static class Discord
         string json = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
 
         // Send the message to the Discord webhook
-        UnityWebRequest www = new UnityWebRequest(url, "POST");
+        using UnityWebRequest www = new UnityWebRequest(url, "POST");
         byte[] jsonToSend = new System.Text.UTF8Encoding().GetBytes(json);
         www.uploadHandler = new UploadHandlerRaw(jsonToSend);
         www.downloadHandler = new DownloadHandlerBuffer();

@@ -152,7 +152,7 @@ public static class Download
                 case UnityWebRequest.Result.ProtocolError:
                     yield return null;
                     
-                    onCompleted?.Invoke(Path.Combine(Application.persistentDataPath, subdir, fileName));
+                    Debug.LogError("Erreur lors du téléchargement: " + webRequest.error);
                     break;
                 case UnityWebRequest.Result.Success:
                     // Vérifier si le fichier est binaire ou texte
@@ -173,8 +173,6 @@ public static class Download
                             
                             string zipFilePath = Path.Combine(Application.persistentDataPath, subdir, fileName);
                             UnzipFile(zipFilePath);
-                            
-                            Object.Destroy(downloadDataLink.gameObject);
                         }
                     }
                     else
@@ -186,8 +184,6 @@ public static class Download
                         SaveToFile(downloadedText, subdir, fileName);
 
                         onCompleted?.Invoke(downloadedText);
-                        
-                        Object.Destroy(downloadDataLink.gameObject);
                     }
                     break;
                 default:
@@ -202,6 +198,7 @@ public static class Download
         }
         
         downloadDatas.Remove(downloadData);
+        Object.Destroy(downloadDataLink.gameObject);
 
         if (downloadDatas.Count <= 0)
         {
@@ -275,7 +272,7 @@ public static class Download
                 string gameName = Path.GetFileName(game);
                 string[] gameSplit = gameName.Split(" ", StringSplitOptions.None);
                 string gameFJM = gameSplit[0];
-                string gameVersion = gameSplit[1] + " " + gameSplit[2];
+                string gameVersion = string.Join(" ", gameSplit.Skip(1));
 
                 if(gameFJM == filePath)
                 {

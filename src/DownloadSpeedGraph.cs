@@ -65,7 +65,7 @@ public class DownloadSpeedGraph : MonoBehaviour
     {
         for (int i = 0; i < downloadSpeeds.Count; i++)
         {
-            var speed = maxSpeed > 0 ? (downloadSpeeds[i] / maxSpeed) * size.y * size.y : 0;
+            var speed = maxSpeed > 0 ? (downloadSpeeds[i] / maxSpeed) * size.y : 0;
             spriteShapeController.spline.SetPosition(i, new Vector3((i - (pointsCount / 2f)) * size.x, speed, 0));
             if (i < downloadSpeeds.Count - 1)
                 spriteShapeController.spline.SetHeight(i, width);

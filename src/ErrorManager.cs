@@ -104,6 +104,7 @@ public class ErrorManager : MonoBehaviour
     {
         if (downloading) return;
         
+        downloading = true;
         DownloadLauncherUpdate("darklauncher", "Update DarkLauncher.exe", null, OnUpdateLauncherDownloadComplete);
     }
 
@@ -216,8 +217,6 @@ public class ErrorManager : MonoBehaviour
                             
                         string zipFilePath = Path.Combine(Application.persistentDataPath, subdir, fileName);
                         UnzipFile(zipFilePath);
-                            
-                        Destroy(downloadDataLink.gameObject);
                     }
 
                     break;
@@ -232,6 +231,8 @@ public class ErrorManager : MonoBehaviour
             }
         }
         
+        Destroy(downloadDataLink.gameObject);
+        downloading = false;
         downloadButton.interactable = false;
         SetDownloadDropdown(false);
         downloadDropdownAnim.SetBool(Downloading, false);

@@ -150,8 +150,11 @@ public class GameManager: MonoBehaviour {
                 Debug.Log("Mode Build normal détecté.");
                 path = Path.Combine(path, "games_data.json");
             }
-            var json = File.ReadAllText(path);
-            OnGameDataDownloadComplete(json);
+            if (File.Exists(path))
+            {
+                var json = File.ReadAllText(path);
+                OnGameDataDownloadComplete(json);
+            }
             LoadingScreen.Instance.Hide();
         }
     }

@@ -234,7 +234,7 @@ public static class Utilities
             ProcessStartInfo psi = new ProcessStartInfo
             {
                 FileName = "explorer.exe",   // L'application pour ouvrir des dossiers (Windows Explorer)
-                Arguments = path,            // Le chemin du dossier à ouvrir
+                ArgumentList = { path },     // Le chemin du dossier à ouvrir
             };
 
             // Démarrez le processus

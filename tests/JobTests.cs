@@ -19,6 +19,7 @@ public class JobTests
         var home = NewHome();
         Install(home, "Racer", "alpha 1.0");
         Install(home, "Blocks", "beta 2.0");
+        Directory.CreateDirectory(Data(home, "Quest", "saves"));
         using var server = new Server();
         using var launcher = new Launcher(server.Address, home);
         var screen = launcher.Loaded();
@@ -45,6 +46,8 @@ public class JobTests
     [Fact]
     public void StartOffline_ReadsTheCachedCatalogueAndOffersWhatWorksOffline()
     {
+        using (var uncached = new Launcher(Closed, NewHome()))
+            Assert.Contains("\"01/01 ping au serveur <b>(échoué)</b>\"", uncached.Loaded());
         var home = NewHome();
         Cache(home);
         Install(home, "Racer", "alpha 1.0");
@@ -334,8 +337,9 @@ public class JobTests
         Assert.Contains("Title | text \"Une erreur est survenue : \"<i>HTTP/1.1 503 Service Unavailable</i>\"\\nLe serveur est soit inaccessible, soit éteint.\"", screen);
         Assert.Contains("Messages | text \"<b>IsLauncherUpToDate()</b>\\n<u>url:</u> https://launcher-server.example/api/DarkLauncher/status/Beta%201.2", screen);
 
-        launcher.Send($"click {Id(screen, "Update")}");
+        launcher.Send($"click {Id(screen, "Update")}", $"click {Id(screen, "Update")}");
         launcher.WaitFor("[Warning] Erreur lors du lancement en tant qu'administrateur");
+        Assert.Single(launcher.Output.Split('\n'), "[Log] Added");
         Assert.True(File.Exists(Data(home, "darklauncher", "Update DarkLauncher.exe")));
         server.Dispose();
         launcher.WaitScreen(s => s.Contains("Update | button (not interactable)"));
@@ -348,12 +352,13 @@ public class JobTests
     [Fact]
     public void LogConsole_ShowsTheCollectedLogOnF1()
     {
-        using var launcher = new Launcher(Closed, NewHome());
-        launcher.WaitFor("[Exception] System.IO.FileNotFoundException");
+        // Offline with no saved catalogue, the launch request names a game that the launcher does not hold.
+        using var launcher = new Launcher(Closed, NewHome(), "darklauncher://start/Racer");
+        launcher.WaitFor("[Exception] System.NullReferenceException");
         launcher.Send("key F1");
 
-        var screen = launcher.WaitScreen(s => s.Contains("GUI|  [Exception] : System.IO.FileNotFoundException"));
-        Assert.Matches(@"GUI\|  \[Log\] : Ping failed: Cannot connect to destination host\n(.*\n)*GUI\|    at GameManager.OnPingFinished", screen);
+        var screen = launcher.WaitScreen(s => s.Contains("GUI|  [Exception] : System.NullReferenceException"));
+        Assert.Matches(@"GUI\|  \[Log\] : Ping failed: Cannot connect to destination host\n(.*\n)*GUI\|    at PopupManager.ShowPopup", screen);
         launcher.Send("key F1");
         launcher.WaitScreen(s => !s.Contains("GUI|"));
     }

@@ -112,6 +112,7 @@ public class RuleTests
         launcher.Send($"click {Id(launcher.Loaded(), "Download", "\"Quest\"")}", "wait 0.5");
 
         launcher.WaitScreen(s => Buttons(s, "\"Quest\"") == "Download" && s.Contains("isOpen=False isDownloading=False"));
+        Assert.Contains("[Error] Erreur lors du téléchargement: HTTP/1.1 404 Not Found", launcher.Output);
         Assert.Equal(new[] { "Quest big.png", "Quest.png" }, Directory.GetFileSystemEntries(Data(home, "Quest")).Select(Path.GetFileName).Order());
     }
 }
