@@ -54,9 +54,9 @@ public class ButtonAnim : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
         
         if(image != null)
         {
-            var _scale = isOver ? Vector3.one * lerpMinMaxImage.y : Vector3.one * lerpMinMaxImage.x;
+            var targetScale = isOver ? Vector3.one * lerpMinMaxImage.y : Vector3.one * lerpMinMaxImage.x;
 
-            image.rectTransform.localScale = Vector3.Lerp(image.rectTransform.localScale, _scale, Time.deltaTime * lerpSpeed);
+            image.rectTransform.localScale = Vector3.Lerp(image.rectTransform.localScale, targetScale, Time.deltaTime * lerpSpeed);
         }
     }
 

@@ -66,8 +66,8 @@ public class CommandLineHandler : MonoBehaviour
     }
 
     // Méthode pour télécharger un jeu spécifique
-    private void StartCommand(string args)
+    private void StartCommand(string gameName)
     {
-        popupManager.AddPopup(args);
+        popupManager.AddPopup(gameName);
     }
 }

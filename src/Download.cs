@@ -259,7 +259,7 @@ public static class Download
         return IsDownloaded(game.name, game.version);
     }
     
-    private static Tuple<State, string, string> IsDownloaded(string filePath, string fileVersion)
+    private static Tuple<State, string, string> IsDownloaded(string name, string version)
     {
         string[] ApplicationPersistentPaths = Directory.GetDirectories(Application.persistentDataPath);
 
@@ -269,20 +269,20 @@ public static class Download
 
             foreach (string game in versionSubFolder)
             {
-                string gameName = Path.GetFileName(game);
-                string[] gameSplit = gameName.Split(" ", StringSplitOptions.None);
-                string gameFJM = gameSplit[0];
+                string folderName = Path.GetFileName(game);
+                string[] gameSplit = folderName.Split(" ", StringSplitOptions.None);
+                string gameName = gameSplit[0];
                 string gameVersion = string.Join(" ", gameSplit.Skip(1));
 
-                if(gameFJM == filePath)
+                if(gameName == name)
                 {
-                    State state = gameVersion == fileVersion.ToLower() ? State.NoNeed : State.NeedUpdate;
-                    return Tuple.Create(state, gameVersion, fileVersion);
+                    State state = gameVersion == version.ToLower() ? State.NoNeed : State.NeedUpdate;
+                    return Tuple.Create(state, gameVersion, version);
                 }
             }
         }
 
-        return Tuple.Create(State.NeedDownload, "", fileVersion);
+        return Tuple.Create(State.NeedDownload, "", version);
     }
 
     public static bool IsLauncherUpToDate()
@@ -331,9 +331,9 @@ public static class Download
             foreach (string file in Directory.GetFiles(folder))
             {
                 string fileName = Path.GetFileName(file);
-                string fileFJM = filePathSplit[0];
-                string fileMainIcon = fileFJM + ".png";
-                string fileSplashIcon = fileFJM + " big.png";
+                string gameName = filePathSplit[0];
+                string fileMainIcon = gameName + ".png";
+                string fileSplashIcon = gameName + " big.png";
                 
                 // Garder les images
                 if (fileName == fileMainIcon || fileName == fileSplashIcon) continue;

@@ -65,8 +65,8 @@ public class DownloadSpeedGraph : MonoBehaviour
     {
         for (int i = 0; i < downloadSpeeds.Count; i++)
         {
-            var speed = maxSpeed > 0 ? (downloadSpeeds[i] / maxSpeed) * size.y : 0;
-            spriteShapeController.spline.SetPosition(i, new Vector3((i - (pointsCount / 2f)) * size.x, speed, 0));
+            var height = maxSpeed > 0 ? (downloadSpeeds[i] / maxSpeed) * size.y : 0;
+            spriteShapeController.spline.SetPosition(i, new Vector3((i - (pointsCount / 2f)) * size.x, height, 0));
             if (i < downloadSpeeds.Count - 1)
                 spriteShapeController.spline.SetHeight(i, width);
         }

@@ -115,8 +115,8 @@ public class ErrorManager : MonoBehaviour
 
     private static void OnUpdateLauncherDownloadComplete(string filePath)
     {
-        string currentDirectory = Process.GetCurrentProcess().MainModule?.FileName;
-        string? exeDirectory = Path.GetDirectoryName(currentDirectory);
+        string exePath = Process.GetCurrentProcess().MainModule?.FileName;
+        string? exeDirectory = Path.GetDirectoryName(exePath);
         
         bool success = false;
 

@@ -296,9 +296,9 @@ public class GameManager: MonoBehaviour {
         if(IsOnline) SetProgressText(gamesPicturesDownloadText, 0, totalGamesToProcess, "images des jeux");
         foreach (var game in gameDataList.games) {
             //Prefab Configuration
-            var underFill = gameCategoryLinksContainers.FirstOrDefault(newContainer =>
+            var categoryLink = gameCategoryLinksContainers.FirstOrDefault(newContainer =>
                 newContainer.name == game.category);
-            var gameContainer = underFill.gameContainer;
+            var gameContainer = categoryLink.gameContainer;
             var newGameGo     = Instantiate(gamePrefab, gameContainer);
             var newGameLink         = newGameGo.GetComponent<GameLink>();
             newGameLink.gameData = game;

@@ -21,7 +21,7 @@ public class SettingsManager : MonoBehaviour
     public delegate void SettingChangedEventHandler(string settingName, object newValue);
     public event SettingChangedEventHandler OnSettingChanged;
     private readonly Dictionary<string, List<Action<object>>> settingChangeCallbacks = new Dictionary<string, List<Action<object>>>();
-    private string settingsFilePath;
+    private string settingsFolderPath;
     
     [Header("References")]
     public Slider gamesPerRowSlider;
@@ -38,7 +38,7 @@ public class SettingsManager : MonoBehaviour
     {
         Instance = this;
         // Settings live in a folder under persistentDataPath, created on first save.
-        settingsFilePath = Path.Combine(Application.persistentDataPath, "darklauncher");
+        settingsFolderPath = Path.Combine(Application.persistentDataPath, "darklauncher");
         // Loaded in Awake so that other scripts reading settings in their Start see the saved
         // values.
         LoadSettings();
@@ -59,7 +59,7 @@ public class SettingsManager : MonoBehaviour
     // -------------------------------------------------------------------------
     private void LoadSettings()
     {
-        var filePath = Path.Combine(settingsFilePath, "settings.json");
+        var filePath = Path.Combine(settingsFolderPath, "settings.json");
         if (File.Exists(filePath))
         {
             var json = File.ReadAllText(filePath);
@@ -77,10 +77,10 @@ public class SettingsManager : MonoBehaviour
     
     private void SaveSettings()
     {
-        if(!Directory.Exists(settingsFilePath))
-            Directory.CreateDirectory(settingsFilePath);
+        if(!Directory.Exists(settingsFolderPath))
+            Directory.CreateDirectory(settingsFolderPath);
         
-        var filePath = Path.Combine(settingsFilePath, "settings.json");
+        var filePath = Path.Combine(settingsFolderPath, "settings.json");
         var json = JsonUtility.ToJson(settings, true);
         File.WriteAllText(filePath, json);
     }

@@ -140,12 +140,12 @@ public class TcpServer : MonoBehaviour
         }
     }
 
-    private void AddPopupOnMainThread(string gameName)
+    private void AddPopupOnMainThread(string message)
     {
         try
         {
             // Parse the game interface name
-            string[] parts = gameName.Split("/", StringSplitOptions.None);
+            string[] parts = message.Split("/", StringSplitOptions.None);
             // "start/game" yields the name "game"; text after a second slash is dropped, and any
             // other prefix is only logged.
             if (parts.Length > 1 && parts[0] == "start")
@@ -156,7 +156,7 @@ public class TcpServer : MonoBehaviour
             }
             else
             {
-                Debug.LogWarning($"Message reçu dans un format inattendu : {gameName}");
+                Debug.LogWarning($"Message reçu dans un format inattendu : {message}");
             }
         }
         catch (Exception e)

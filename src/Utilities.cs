@@ -184,7 +184,7 @@ public static class Utilities
     public static VertexGradient ParseVertexGradient(ColorData colorData)
     {
         // The middle colour fills both the top-left and bottom-right corners.
-        return new VertexGradient(bt(colorData.middle), bt(colorData.top_right), bt(colorData.bottom_left), bt(colorData.middle));
+        return new VertexGradient(ParseColor(colorData.middle), ParseColor(colorData.top_right), ParseColor(colorData.bottom_left), ParseColor(colorData.middle));
     }
 
     public static string FormatTime(float time)
@@ -245,5 +245,5 @@ public static class Utilities
     /// <summary>
     /// Needs at least three 0–255 values; alpha is always 1.
     /// </summary>
-    internal static Color bt(int[] values) => new Color(values[0] / 255f, values[1] / 255f, values[2] / 255f);
+    internal static Color ParseColor(int[] values) => new Color(values[0] / 255f, values[1] / 255f, values[2] / 255f);
 }
