@@ -86,7 +86,7 @@ public static class AccountManager
             else
             {
                 var result = JsonConvert.DeserializeObject<Dictionary<string, object>>(www.downloadHandler.text);
-                if (result.TryGetValue("status", out var status) && status is bool && (bool)status)
+                if (result.TryGetValue("status", out var status) && status is true)
                 {
                     callback?.Invoke(true, "Compte créé avec succès");
                 }
@@ -184,7 +184,7 @@ public static class AccountManager
             else
             {
                 var result = JsonConvert.DeserializeObject<Dictionary<string, object>>(www.downloadHandler.text);
-                if (result.TryGetValue("status", out var status) && status is bool && (bool)status)
+                if (result.TryGetValue("status", out var status) && status is true)
                 {
                     onResult?.Invoke(true, "Ami ajouté avec succès");
                 }
@@ -246,7 +246,7 @@ public static class AccountManager
             else
             {
                 var result = JsonConvert.DeserializeObject<Dictionary<string, object>>(www.downloadHandler.text);
-                if (result.TryGetValue("status", out var status) && status is bool && (bool)status)
+                if (result.TryGetValue("status", out var status) && status is true)
                 {
                     onResult?.Invoke(true, "Ami supprimé avec succès");
                 }

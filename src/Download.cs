@@ -136,7 +136,7 @@ public static class Download
                 
                 // Calcul de la progression
                 long downloadedBytes = (long)webRequest.downloadedBytes;
-                float progressPercentage = totalSize > 0 ? ((float)downloadedBytes / (float)totalSize) * 100f : 0f;
+                float progressPercentage = totalSize > 0 ? ((float)downloadedBytes / totalSize) * 100f : 0f;
                 
                 downloadData.SetProgress(progressPercentage);
                 
@@ -391,8 +391,7 @@ public class DownloadData
         downloadDataLink.downloadGameName.text = downloadGameData.display_name;
 
         string path = Path.Combine(Application.persistentDataPath, downloadGameData.name, downloadGameData.name + ".png");
-        bool isExists = File.Exists(path);
-        if(isExists)
+        if(File.Exists(path))
         {
             SetupImage(path);
         }

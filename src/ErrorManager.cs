@@ -190,7 +190,7 @@ public class ErrorManager : MonoBehaviour
                 
                 // Calcul de la progression
                 long downloadedBytes = (long)webRequest.downloadedBytes;
-                float progressPercentage = totalSize > 0 ? ((float)downloadedBytes / (float)totalSize) * 100f : 0f;
+                float progressPercentage = totalSize > 0 ? ((float)downloadedBytes / totalSize) * 100f : 0f;
                 
                 downloadData.SetProgress(progressPercentage);
                 

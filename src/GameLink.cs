@@ -130,8 +130,8 @@ public class GameLink : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
         gamePlay.gameObject.SetActive((state == State.NoNeed && !isDownloading) || (state == State.NeedUpdate && !isDownloading && !GameManager.IsOnline));
         // Delete and folder show for any installed copy, current or outdated, unless a download is
         // running.
-        gameDelete.gameObject.SetActive(((state == State.NoNeed || state == State.NeedUpdate) && !isDownloading) || (state == State.NeedUpdate && !isDownloading && !GameManager.IsOnline));
-        gameFolder.gameObject.SetActive(((state == State.NoNeed || state == State.NeedUpdate) && !isDownloading) || (state == State.NeedUpdate && !isDownloading && !GameManager.IsOnline));
+        gameDelete.gameObject.SetActive((state == State.NoNeed || state == State.NeedUpdate) && !isDownloading);
+        gameFolder.gameObject.SetActive((state == State.NoNeed || state == State.NeedUpdate) && !isDownloading);
         // Download and update need a connection.
         gameDownload.gameObject.SetActive(state == State.NeedDownload && !isDownloading && GameManager.IsOnline);
         gameUpdate.gameObject.SetActive(state == State.NeedUpdate && !isDownloading && GameManager.IsOnline);

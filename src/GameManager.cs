@@ -286,8 +286,7 @@ public class GameManager: MonoBehaviour {
                 break;
             }
             
-            var categoryContainerTemp = categoryContainer.gameObject;
-            categoryButtonAnim.button.onClick.AddListener(() => GoToGameCategory(categoryContainerTemp));
+            categoryButtonAnim.button.onClick.AddListener(() => GoToGameCategory(categoryContainer.gameObject));
             categoryButtonAnims.Add(categoryButtonAnim);
         }
 
@@ -395,8 +394,7 @@ public class GameManager: MonoBehaviour {
         var startY          = contentRect.anchoredPosition.y;
         while (elapsedTime < 1f) {
             elapsedTime += Time.deltaTime;
-            var t     = elapsedTime / 1f;
-            var easedT = scrollEasingCurve.Evaluate(t);
+            var easedT = scrollEasingCurve.Evaluate(elapsedTime);
             var newY = Mathf.Lerp(startY, targetPositionY, easedT);
             contentRect.anchoredPosition = new Vector2(contentRect.anchoredPosition.x, newY);
             yield return null;
