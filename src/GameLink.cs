@@ -87,8 +87,6 @@ public class GameLink : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
         anim = GetComponent<Animator>();
     }
 
-    #region Game Actions
-
     #region Settings
 
     /// <summary>
@@ -286,6 +284,4 @@ public class GameLink : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     }
 
     #endregion Events
-
-    #endregion Game Actions
 }
