@@ -26,7 +26,7 @@ public static class Download
     
     private static IEnumerator IDownloadInstantData(string subdir, string fileName, Action<string> onCompleted)
     {
-        string url = $"https://launcher-server.example/api/DarkLauncher/download/{subdir}/{fileName}";
+        string url = $"{GameManager.BaseDownloadUrl}{subdir}/{fileName}";
         using (UnityWebRequest webRequest = UnityWebRequest.Get(url))
         {
             webRequest.downloadHandler = new DownloadHandlerBuffer();
@@ -116,7 +116,7 @@ public static class Download
             GameManager.Instance.targetValue = 0;
         }
 
-        string url = $"https://launcher-server.example/api/DarkLauncher/download/{subdir}/{fileName}";
+        string url = $"{GameManager.BaseDownloadUrl}{subdir}/{fileName}";
         using (UnityWebRequest webRequest = UnityWebRequest.Get(url))
         {
             webRequest.downloadHandler = new DownloadHandlerBuffer();
@@ -290,7 +290,7 @@ public static class Download
         // Offline, the version cannot be checked and the library stays usable.
         if (Debug.isDebugBuild || !GameManager.IsOnline) return true;
 
-        string url = $"https://launcher-server.example/api/DarkLauncher/status/{Application.version.Replace(" ", "%20")}";
+        string url = $"{GameManager.BaseStatusUrl}{Application.version.Replace(" ", "%20")}";
         UnityWebRequest webRequest = UnityWebRequest.Get(url);
         
         try

@@ -170,7 +170,7 @@ public class ErrorManager : MonoBehaviour
         downloadSumSlider.value = 0;
         targetValue = 0;
 
-        string url = $"https://launcher-server.example/api/DarkLauncher/download/{subdir}/{fileName}";
+        string url = $"{GameManager.BaseDownloadUrl}{subdir}/{fileName}";
         using (UnityWebRequest webRequest = UnityWebRequest.Get(url))
         {
             webRequest.downloadHandler = new DownloadHandlerBuffer();
